@@ -6,12 +6,6 @@ using System.Windows.Media;
 
 namespace BradaRo.Controls;
 
-/// <summary>
-/// Selects how the track is painted: Plain uses PlainTrackColor, Rainbow builds a hue gradient on
-/// every visual update.
-/// </summary>
-public enum SliderTrackKind { Plain, Rainbow }
-
 public partial class GradientSlider : UserControl
 {
     // Frozen brushes used as dependency-property defaults, shared across all instances.

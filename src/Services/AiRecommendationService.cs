@@ -158,16 +158,16 @@ public static class AiRecommendationService
             }
             else
             {
-                // Any risk level other than Recommended or Advanced falls through to
-                // WorthConsidering.
-                bool bestPick = tweak.Risk == TweakRisk.Recommended;
+                // Any risk level other than Safe or Advanced falls through to
+                // ConsiderCaution.
+                bool bestPick = tweak.Risk == TweakRisk.Safe;
                 string fpsText = tweak.FpsImpactPercent is double fps
                     ? $"Safe for your hardware. Estimated impact: ~{fps:0.#}% FPS.{caveat}"
                     : "Safe for your hardware and setup." + caveat;
                 results.Add(new TweakRecommendation
                 {
                     Tweak = tweak,
-                    Verdict = bestPick ? RecommendationVerdict.BestPick : RecommendationVerdict.WorthConsidering,
+                    Verdict = bestPick ? RecommendationVerdict.Recommended : RecommendationVerdict.ConsiderCaution,
                     Reason = fpsText,
                 });
             }

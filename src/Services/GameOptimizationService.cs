@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using NAudio.CoreAudioApi;
-using BradaRo.ViewModels;
 
 namespace BradaRo.Services;
 

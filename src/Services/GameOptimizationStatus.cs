@@ -1,4 +1,3 @@
-using BradaRo.Core;
 
 namespace BradaRo.Services;
 

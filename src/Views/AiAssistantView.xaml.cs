@@ -194,7 +194,7 @@ public partial class AiAssistantView : UserControl {
         var recs = AiRecommendationService.GetRecommendations(_selectedGameIds, _tweakService);
         // Only these three verdicts get a toggle row. AlreadyOn, NotForYourHardware and
         // KeepDefaultAntiCheat are shown only as counts in the stats pills.
-        var actionable = recs.Where(r => r.Verdict is RecommendationVerdict.SafeToApply
+        var actionable = recs.Where(r => r.Verdict is RecommendationVerdict.Recommended
             or RecommendationVerdict.ConsiderCaution
             or RecommendationVerdict.AdvancedCaution).ToList();
         int alreadyOn = recs.Count(r => r.Verdict == RecommendationVerdict.AlreadyOn);
@@ -349,7 +349,7 @@ public partial class AiAssistantView : UserControl {
         _renderedToggles.Add((toggle, tweak));
 
         // ConsiderCaution and AdvancedCaution get their own stripe colours. Every other verdict
-        // shown here, meaning SafeToApply, falls through to the safe colour.
+        // shown here, meaning Recommended, falls through to the safe colour.
         string stripeKey = rec.Verdict switch {
             RecommendationVerdict.ConsiderCaution => "Brush.Risk.Caution",
             RecommendationVerdict.AdvancedCaution => "Brush.Risk.Advanced",

@@ -90,7 +90,7 @@ namespace BradaRo.Views
                 // x 700 are used for placing the stars.
                 double w = RootGrid.ActualWidth > 0 ? RootGrid.ActualWidth : 1100;
                 double h = RootGrid.ActualHeight > 0 ? RootGrid.ActualHeight : 700;
-                BradaRo.Controls.StarField.BuildStars(StarLayer, count: 18, minRadius: 1.0, maxRadius: 2.0, maxOpacity: 0.5, width: w, height: h);
+                BradaRo.Controls.StarField.BuildStars(StarLayer, count: 18, minSize: 1.0, maxSize: 2.0, maxOpacity: 0.5, windowWidth: w, windowHeight: h);
             }
 
             // Run device detection off the UI thread before the device name is displayed.
