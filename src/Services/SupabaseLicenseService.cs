@@ -17,6 +17,19 @@ public sealed record DeviceResetResult(
     DateTimeOffset? NextAllowedAt,
     string? Error);
 
+public sealed record AuthResult(
+    bool Success,
+    string? AccessToken,
+    string? RefreshToken,
+    string? UserId,
+    string? Error);
+
+public sealed record LicenseResult(
+    bool Success,
+    string? Product,
+    DateTimeOffset? ExpiresAt,
+    string? Error);
+
 public static class SupabaseLicenseService
 {
     private const string BaseUrl = "https://license-backend.example";

@@ -1,0 +1,47 @@
+namespace BradaRo.Services;
+
+/// <summary>
+/// How a game is started (an executable, or a launcher protocol URI opened through the shell) and
+/// how its process is recognised afterwards: by a name in ProcessNameHints or by running from
+/// WatchDirectory.
+/// </summary>
+internal sealed record GameLaunchTarget(
+    string Command,
+    string? Arguments = null,
+    string? WorkingDirectory = null,
+    IReadOnlyList<string>? ProcessNameHints = null)
+{
+    /// <summary>
+    /// Returned when the game has no folder of its own. Windows paths cannot contain '&lt;' or
+    /// '&gt;', so no process path starts with it and the prefix match finds nothing.
+    /// </summary>
+    internal const string NoFolder = "<no folder>";
+
+    /// <summary>
+    /// The folder the game's process runs from: the working directory, else the folder of Command
+    /// when Command is a full path (a protocol URI has none), else <see cref="NoFolder"/>. Never
+    /// empty, because callers match process paths against it by prefix.
+    /// </summary>
+    public string WatchDirectory
+    {
+        get
+        {
+            if (IsSpecificFolder(WorkingDirectory))
+                return WorkingDirectory!;
+            if (Path.IsPathFullyQualified(Command) && Path.GetDirectoryName(Command) is { } commandFolder
+                && IsSpecificFolder(commandFolder))
+                return commandFolder;
+            return NoFolder;
+        }
+    }
+
+    private static bool IsSpecificFolder(string? folder)
+    {
+        if (string.IsNullOrWhiteSpace(folder))
+            return false;
+        // Callers trim trailing separators, so a bare separator or a drive root ("C:\") would
+        // become a prefix of nearly every process path.
+        var trimmed = folder.TrimEnd('\\', '/');
+        return trimmed.Length > 0 && !trimmed.EndsWith(':');
+    }
+}
