@@ -33,6 +33,9 @@ public partial class App : Application
             return;
         }
 
+        // A timer resolution request lasts only while the process lives, so the saved one is renewed.
+        _ = Task.Run(TimerResolutionService.ReapplySaved);
+
         // Started before tool extraction so sign-in restore and extraction overlap; awaited only
         // after extraction succeeds.
         Task<AutoLoginService.Result> authTask = TryAutoLoginAsync();

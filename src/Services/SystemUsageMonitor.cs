@@ -49,6 +49,8 @@ public sealed class SystemUsageMonitor : IDisposable
             if (_disposed) return null;
             try
             {
+                // Rate counters report 0 on their first sample, so the first read has no value yet.
+                bool firstRead = _gpuEngineCategory is null;
                 _gpuEngineCategory ??= new PerformanceCounterCategory("GPU Engine");
 
                 // One instance exists per process and engine ("pid_1234_luid_..._engtype_3D"), so
@@ -78,7 +80,7 @@ public sealed class SystemUsageMonitor : IDisposable
                     }
                 }
                 // Several GPUs' 3D engines can add up to more than 100.
-                return Math.Clamp(total, 0, 100);
+                return firstRead ? null : Math.Clamp(total, 0, 100);
             }
             catch
             {

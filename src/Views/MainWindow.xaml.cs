@@ -131,8 +131,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Drops the kept pages that read the licence when they are built (lock overlays, plan
-    /// labels), so the next visit builds them with the new state; the current one is rebuilt now.
+    /// Drops the kept pages that show the licence (lock overlays, Home's plan label), so the next
+    /// visit builds them with the new state; the current page is rebuilt now.
     /// </summary>
     private void RefreshLockedPages()
     {
