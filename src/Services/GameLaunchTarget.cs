@@ -26,22 +26,11 @@ internal sealed record GameLaunchTarget(
     {
         get
         {
-            if (IsSpecificFolder(WorkingDirectory))
-                return WorkingDirectory!;
-            if (Path.IsPathFullyQualified(Command) && Path.GetDirectoryName(Command) is { } commandFolder
-                && IsSpecificFolder(commandFolder))
+            if (!string.IsNullOrWhiteSpace(WorkingDirectory))
+                return WorkingDirectory;
+            if (Path.IsPathFullyQualified(Command) && Path.GetDirectoryName(Command) is { Length: > 0 } commandFolder)
                 return commandFolder;
             return NoFolder;
         }
-    }
-
-    private static bool IsSpecificFolder(string? folder)
-    {
-        if (string.IsNullOrWhiteSpace(folder))
-            return false;
-        // Callers trim trailing separators, so a bare separator or a drive root ("C:\") would
-        // become a prefix of nearly every process path.
-        var trimmed = folder.TrimEnd('\\', '/');
-        return trimmed.Length > 0 && !trimmed.EndsWith(':');
     }
 }

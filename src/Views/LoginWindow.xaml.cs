@@ -49,7 +49,7 @@ public partial class LoginWindow : Window
                 return;
             }
 
-            await StartSessionAsync(auth.AccessToken, auth.RefreshToken, auth.UserId, email);
+            StartSession(auth.AccessToken, auth.RefreshToken, auth.UserId, email);
         }
         catch (Exception)
         {
@@ -69,7 +69,7 @@ public partial class LoginWindow : Window
         Close();
     }
 
-    private static async Task StartSessionAsync(string accessToken, string? refreshToken, string? userId, string email)
+    private static void StartSession(string accessToken, string? refreshToken, string? userId, string email)
     {
         Session.AccessToken = accessToken;
         Session.RefreshToken = refreshToken;
@@ -78,30 +78,12 @@ public partial class LoginWindow : Window
         Session.Product = null;
         Session.LicenseExpiresAt = null;
 
-        // A licence key saved for this user stays on disk when the start's restore could not
-        // activate it (e.g. the licence server was down); it is activated again as
-        // AutoLoginService does after a refresh.
+        // A licence key that the start's restore could not activate (e.g. the server was down)
+        // stays stored for this user, so the next start's restore retries it.
         var stored = SessionStore.TryLoad();
-        var licenseKey = stored is not null && string.Equals(stored.Username, Session.Username, StringComparison.OrdinalIgnoreCase)
-            ? stored.LicenseKey
+        var licenseKey = string.Equals(stored?.Username, Session.Username, StringComparison.OrdinalIgnoreCase)
+            ? stored!.LicenseKey
             : null;
-        if (!string.IsNullOrWhiteSpace(licenseKey))
-        {
-            try
-            {
-                var activation = await SupabaseLicenseService.ClaimAndActivateAsync(accessToken, licenseKey);
-                if (activation.Success)
-                {
-                    Session.Product = activation.Product;
-                    Session.LicenseExpiresAt = activation.ExpiresAt;
-                }
-            }
-            catch
-            {
-                // The sign-in stands without a licence; the key is kept below so the next start's
-                // restore retries it or, on a permanent failure, drops it.
-            }
-        }
 
         // Sign-in may return no refresh token (only the access token is required), and then there
         // is nothing to restore from at the next launch.

@@ -156,11 +156,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!AppDialogWindow.Confirm(this, "Reset device?",
-                "This releases your licence from this computer so you can activate it on another one. Device resets are limited, so you may not be able to reset again for a while.",
-                ok: "Reset device"))
-            return;
-
         // Disabled during the call so a second click cannot send a second reset.
         ResetDeviceButton.IsEnabled = false;
         try

@@ -225,7 +225,7 @@ public partial class TweaksView : UserControl
         }
         else
         {
-            LatencyResultText.Text = "Couldn't measure - the ping to 1.1.1.1 got no reply. Check your connection and try again.";
+            LatencyResultText.Text = "Couldn't measure - the ping got no reply. Check your connection and try again.";
         }
 
         LatencyCheckButton.IsEnabled = true;

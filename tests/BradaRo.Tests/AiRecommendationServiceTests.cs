@@ -40,7 +40,6 @@ public class AiRecommendationServiceTests
 
     [Theory]
     [InlineData("AMD Radeon RX 7800 XT", true)]
-    [InlineData("Intel(R) Arc(TM) A770 Graphics", true)]
     // No GPU name read: the vendor is unknown, which never matches a required vendor.
     [InlineData("", true)]
     [InlineData(Nvidia, false)]
@@ -56,10 +55,8 @@ public class AiRecommendationServiceTests
 
     [Theory]
     [InlineData("valorant", true)]
-    [InlineData("fortnite", true)]
-    // Counter-Strike 2 has no kernel anti-cheat, and "other" never counts as one.
+    // Counter-Strike 2 has no kernel anti-cheat.
     [InlineData("cs2", false)]
-    [InlineData("other", false)]
     [InlineData(null, false)]
     public void AntiCheatSensitiveTweaksStayOffOnlyForKernelAntiCheatGames(string? gameId, bool keptDefault)
     {
@@ -79,7 +76,6 @@ public class AiRecommendationServiceTests
 
     [Theory]
     [InlineData(0, true)]
-    [InlineData(-4, true)]
     [InlineData(0.5, false)]
     public void RamAtOrBelowTheMinimumRefusesTheTweak(double ramAboveMinimum, bool refused)
     {

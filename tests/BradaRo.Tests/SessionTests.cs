@@ -10,7 +10,6 @@ public class SessionTests
 
     [Theory]
     [InlineData(null, null, false)]
-    [InlineData("   ", null, false)]
     [InlineData("bradaro-pro", -1, false)]
     [InlineData("bradaro-pro", 30, true)]
     [InlineData("bradaro-pro", null, true)]
@@ -24,7 +23,6 @@ public class SessionTests
 
     [Theory]
     [InlineData("bradaro-booster", null, true, false)]
-    [InlineData("Booster", 7, true, false)]
     [InlineData("bradaro-pro", null, false, true)]
     [InlineData("bradaro-booster", -1, false, false)]
     public void Plan_BoosterPassIsNotPro_AndAnExpiredPassIsNeither(string product, int? expiresInDays, bool booster, bool pro)

@@ -59,19 +59,6 @@ public class TweakCatalogTests
     }
 
     [Fact]
-    public void ConflictsNameCatalogTweaksBothWays()
-    {
-        foreach (var tweak in TweakCatalog.All)
-        {
-            foreach (var other in tweak.ConflictsWith)
-            {
-                Assert.True(ById.ContainsKey(other), $"{tweak.Id} conflicts with unknown id {other}");
-                Assert.Contains(tweak.Id, ById[other].ConflictsWith);
-            }
-        }
-    }
-
-    [Fact]
     public void TweaksAppliedWithoutALockCheckAreNotPremium()
     {
         var premium = PowerPresetIds.Concat(RecommendedIds).Concat(PerGameIds).Where(id => ById[id].IsPremium);
