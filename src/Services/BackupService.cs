@@ -139,7 +139,7 @@ public sealed class BackupService
     /// PowerShell also treats curly and low single quotes as quote marks inside single-quoted
     /// strings, so each one is doubled too.
     /// </summary>
-    private static string EscapeSingleQuotes(string text) => text
+    internal static string EscapeSingleQuotes(string text) => text
         .Replace("'", "''")
         .Replace("\u2018", "\u2018\u2018")
         .Replace("\u2019", "\u2019\u2019")

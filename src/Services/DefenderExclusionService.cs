@@ -11,8 +11,9 @@ public static class DefenderExclusionService
         var folder = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
 
         // Windows paths cannot contain double quotes, so the script can be wrapped in them on the
-        // command line; single quotes are doubled for the PowerShell literal.
-        var script = $"Add-MpPreference -ExclusionPath '{folder.Replace("'", "''")}' -ErrorAction Stop";
+        // command line; single quotes, which PowerShell also reads in their curly and low forms,
+        // are doubled for the PowerShell literal.
+        var script = $"Add-MpPreference -ExclusionPath '{BackupService.EscapeSingleQuotes(folder)}' -ErrorAction Stop";
         CommandResult result;
         try
         {

@@ -164,13 +164,23 @@ public sealed class TweakService
         // The start type only takes effect at the next start, so a service being disabled is also
         // stopped now. Stop-Service succeeds on a service that is already stopped; -Force also stops
         // the services that depend on it.
+        var name = tweak.ServiceName.Replace("'", "''");
         if (apply && tweak.StartType == 4)
         {
-            var name = tweak.ServiceName.Replace("'", "''");
             return RunCommand(
                 "powershell.exe",
                 $"-NoProfile -Command \"Stop-Service -Name '{name}' -Force -ErrorAction Stop\"",
                 $"Stopping service {tweak.ServiceName}");
+        }
+
+        // Likewise an automatic service put back is started now, or Wi-Fi or printing would stay off
+        // until the next reboot. Start-Service succeeds on a service that is already running.
+        if (!apply && tweak.DefaultStartType == 2)
+        {
+            return RunCommand(
+                "powershell.exe",
+                $"-NoProfile -Command \"Start-Service -Name '{name}' -ErrorAction Stop\"",
+                $"Starting service {tweak.ServiceName}");
         }
         return null;
     }

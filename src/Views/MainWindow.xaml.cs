@@ -132,7 +132,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Drops the kept pages that show the licence (lock overlays, Home's plan label), so the next
-    /// visit builds them with the new state; the current page is rebuilt now.
+    /// visit builds them with the new state; the current page is rebuilt now. ColorPanel stays:
+    /// it checks the licence on every Loaded, and a new one would show default sliders while the
+    /// screen keeps the applied effect.
     /// </summary>
     private void RefreshLockedPages()
     {
@@ -141,7 +143,7 @@ public partial class MainWindow : Window
 
         var stale = _pages.Keys
             .Where(key => key.StartsWith(CategoryKeyPrefix, StringComparison.Ordinal)
-                          || key is "Home" or "Advanced" or "ColorPanel" or "PowerPlan")
+                          || key is "Home" or "Advanced" or "PowerPlan")
             .ToList();
         foreach (var key in stale) _pages.Remove(key);
 
