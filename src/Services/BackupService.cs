@@ -146,7 +146,7 @@ public sealed class BackupService
         .Replace("\u201A", "\u201A\u201A")
         .Replace("\u201B", "\u201B\u201B");
 
-    private static string FirstUsefulLine(string stderr, string stdout)
+    internal static string FirstUsefulLine(string stderr, string stdout)
     {
         // Use stderr when there is one; otherwise fall back to the first
         // non-empty stdout line, and if even that is empty, return a terse

@@ -147,22 +147,11 @@ internal static class BoostSessionExtrasService
             }
             catch
             {
-                // An unreadable file is dropped below.
+                // An unreadable file is dropped below, with nothing to restore.
             }
 
-            if (state?.EfficiencyMode is not null)
-            {
-                Restore(state);
-                return;
-            }
-
-            try
-            {
-                File.Delete(StatePath);
-            }
-            catch
-            {
-            }
+            // Restore deletes the file too, so an unreadable one goes with an empty state.
+            Restore(state?.EfficiencyMode is not null ? state : new ExtrasState([]));
         }
     }
 

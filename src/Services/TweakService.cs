@@ -208,11 +208,8 @@ public sealed class TweakService
         if (result.Success)
             return null;
 
-        // Tools such as bcdedit report their errors on stdout, so that is the fallback.
-        var source = !string.IsNullOrWhiteSpace(result.StdErr) ? result.StdErr : result.StdOut;
-        var firstLine = source.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim()
-                        ?? "it reported an error.";
-        return $"{label ?? $"{fileName} {arguments}"}: {firstLine}";
+        // Tools such as bcdedit report their errors on stdout, which FirstUsefulLine falls back to.
+        return $"{label ?? $"{fileName} {arguments}"}: {BackupService.FirstUsefulLine(result.StdErr, result.StdOut)}";
     }
 
     private static string Describe(TweakAction action) => action switch
