@@ -36,7 +36,8 @@ public sealed class UpdateCheckResult
 
 public static class AppUpdateService
 {
-    private const string ManifestUrl = "https://updates.example/functions/v1/app-update";
+    // BRADARO_SERVER_URL replaces the host, as in SupabaseLicenseService.
+    private static string ManifestUrl => (Environment.GetEnvironmentVariable("BRADARO_SERVER_URL")?.TrimEnd('/') ?? "https://updates.example") + "/functions/v1/app-update";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
     // The update download gets its own client with a much longer timeout than the manifest check.

@@ -20,14 +20,15 @@ internal sealed record GameLaunchTarget(
     /// <summary>
     /// The folder the game's process runs from: the working directory, else the folder of Command
     /// when Command is a full path (a protocol URI has none), else <see cref="NoFolder"/>. Never
-    /// empty, because callers match process paths against it by prefix.
+    /// empty, and with Windows separators (Steam stores its path with forward slashes), because
+    /// callers match the process paths that Windows reports against it by prefix.
     /// </summary>
     public string WatchDirectory
     {
         get
         {
             if (!string.IsNullOrWhiteSpace(WorkingDirectory))
-                return WorkingDirectory;
+                return WorkingDirectory.Replace('/', '\\');
             if (Path.IsPathFullyQualified(Command) && Path.GetDirectoryName(Command) is { Length: > 0 } commandFolder)
                 return commandFolder;
             return NoFolder;

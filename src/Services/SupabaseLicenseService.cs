@@ -32,7 +32,8 @@ public sealed record LicenseResult(
 
 public static class SupabaseLicenseService
 {
-    private const string BaseUrl = "https://license-backend.example";
+    // BRADARO_SERVER_URL points the app at another server, such as the stand-in in stubs/LicenseServer.
+    private static string BaseUrl => Environment.GetEnvironmentVariable("BRADARO_SERVER_URL")?.TrimEnd('/') ?? "https://license-backend.example";
     private const string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
     /// <summary>
     /// A single shared client is used for every call. A request longer than 20 seconds throws

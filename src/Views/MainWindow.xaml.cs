@@ -165,6 +165,15 @@ public partial class MainWindow : Window
             var result = await SupabaseLicenseService.ResetDeviceAsync(Session.AccessToken);
             if (result.Success)
             {
+                // This PC gives the licence up; a key left stored would be activated here again by
+                // the next start's restore.
+                Session.Product = null;
+                Session.LicenseExpiresAt = null;
+                if (SessionStore.TryLoad() is { } stored)
+                    SessionStore.Save(stored with { LicenseKey = null });
+                AccessGrantRevoker.RevertAll();
+                RefreshAccount();
+                RefreshLockedPages();
                 AppDialogWindow.ShowInfo(this, "Device reset", "Your licence is no longer tied to this computer. You can now activate it on another one.");
                 return;
             }

@@ -55,7 +55,9 @@ public partial class TweaksView : UserControl
         NvidiaPremiumButton.IsEnabled = !premiumLocked;
         NvidiaPremiumLockOverlay.Visibility = premiumLocked ? Visibility.Visible : Visibility.Collapsed;
 
-        RebuildRows();
+        // Built each time the page is shown: Game Boost, the assistant and other pages apply the same
+        // ids while this kept page is hidden.
+        IsVisibleChanged += (_, e) => { if (e.NewValue is true) RebuildRows(); };
     }
 
     private void RebuildRows()

@@ -5,9 +5,10 @@ namespace BradaRo.Tests;
 public class GameLaunchTargetTests
 {
     // Callers prefix-match process paths against it, so a game with no folder must come back as the
-    // value that matches nothing, never as an empty prefix.
+    // value that matches nothing, never as an empty prefix, and Steam's forward slashes as backslashes.
     [Theory]
     [InlineData("steam://rungameid/730", @"D:\Steam\steamapps\common\Counter-Strike Global Offensive", @"D:\Steam\steamapps\common\Counter-Strike Global Offensive")]
+    [InlineData("steam://rungameid/730", "c:/program files (x86)/steam/steamapps/common/Counter-Strike Global Offensive", @"c:\program files (x86)\steam\steamapps\common\Counter-Strike Global Offensive")]
     [InlineData("com.epicgames.launcher://apps/Fortnite?action=launch&silent=true", null, GameLaunchTarget.NoFolder)]
     public void WatchDirectory_FallsBackToAFolderThatMatchesNoProcess(string command, string? workingDirectory, string expected)
     {
