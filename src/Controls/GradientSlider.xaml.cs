@@ -100,6 +100,17 @@ public partial class GradientSlider : UserControl
         DragEnded?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>
+    /// Capture taken away mid-drag (another window, a dialog) ends the drag as a mouse-up would;
+    /// after a mouse-up _dragging is already false.
+    /// </summary>
+    private void RootCanvas_LostMouseCapture(object sender, MouseEventArgs e)
+    {
+        if (!_dragging) return;
+        _dragging = false;
+        DragEnded?.Invoke(this, EventArgs.Empty);
+    }
+
     private void RootCanvas_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e) => UpdateVisual();
 
     /// <summary>

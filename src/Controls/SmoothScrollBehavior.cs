@@ -54,8 +54,8 @@ public static class SmoothScrollBehavior
         else
         {
             sv.PreviewMouseWheel -= OnPreviewMouseWheel;
-            // Only the vertical target is dropped here; HorizontalTargets entries stay until
-            // overwritten.
+            // Only the vertical target is dropped here; a horizontal one goes when its animation
+            // ends.
             Targets.Remove(sv);
         }
     }
@@ -82,10 +82,12 @@ public static class SmoothScrollBehavior
 
         var animation = new DoubleAnimation
         {
+            From = scrollViewer.HorizontalOffset,
             To = target,
             Duration = TimeSpan.FromMilliseconds(durationMs),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
+        ForgetTargetWhenDone(animation, HorizontalTargets, scrollViewer, target);
         // Starting a new animation on the same property replaces the running one from its current
         // value, so motion stays continuous.
         scrollViewer.BeginAnimation(AnimatedHorizontalOffsetProperty, animation);
@@ -105,12 +107,27 @@ public static class SmoothScrollBehavior
 
         var animation = new DoubleAnimation
         {
+            // The animated property keeps the last animation's end, which a scrollbar drag or a
+            // key press never moves, so the slide starts from where the view really is.
+            From = sv.VerticalOffset,
             To = target,
             Duration = AnimationDuration,
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
+        ForgetTargetWhenDone(animation, Targets, sv, target);
         sv.BeginAnimation(AnimatedOffsetProperty, animation);
     }
+
+    /// <summary>
+    /// Drops the viewer's stored destination once the view has arrived there, unless a newer
+    /// scroll replaced it, so the next wheel tick starts from wherever the scrollbar or keyboard
+    /// has moved the view since, and the dictionaries keep no viewer that has stopped moving.
+    /// </summary>
+    private static void ForgetTargetWhenDone(DoubleAnimation animation, Dictionary<UI.ScrollViewer, double> targets, UI.ScrollViewer sv, double target) =>
+        animation.Completed += (_, _) =>
+        {
+            if (targets.TryGetValue(sv, out var stored) && stored == target) targets.Remove(sv);
+        };
 
     public static void ScrollToElement(UI.ScrollViewer scrollViewer, FrameworkElement target, double durationMs = 380)
     {
@@ -125,10 +142,12 @@ public static class SmoothScrollBehavior
 
         var animation = new DoubleAnimation
         {
+            From = scrollViewer.VerticalOffset,
             To = target2,
             Duration = TimeSpan.FromMilliseconds(durationMs),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
+        ForgetTargetWhenDone(animation, Targets, scrollViewer, target2);
         scrollViewer.BeginAnimation(AnimatedOffsetProperty, animation);
     }
 
@@ -139,10 +158,12 @@ public static class SmoothScrollBehavior
 
         var animation = new DoubleAnimation
         {
+            From = scrollViewer.VerticalOffset,
             To = target,
             Duration = TimeSpan.FromMilliseconds(durationMs),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
+        ForgetTargetWhenDone(animation, Targets, scrollViewer, target);
         scrollViewer.BeginAnimation(AnimatedOffsetProperty, animation);
     }
 }

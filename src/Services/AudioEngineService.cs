@@ -14,9 +14,11 @@ public sealed class AudioDeviceInfo
 public sealed class AudioEngineService : IDisposable
 {
     /// <summary>
-    /// The equalizer is built for 48000 Hz no matter what rate the capture device actually reports.
+    /// Built for 48000 Hz until Start rebuilds it for the rate the capture device reports; the
+    /// last preset is kept to carry over.
     /// </summary>
-    private readonly ThreeBandEqualizer _equalizer = new(48000);
+    private ThreeBandEqualizer _equalizer = new(48000);
+    private EqualizerPreset? _preset;
     private WasapiLoopbackCapture? _capture;
     private WasapiOut? _output;
     private BufferedWaveProvider? _buffer;
@@ -34,7 +36,11 @@ public sealed class AudioEngineService : IDisposable
             .ToList();
     }
 
-    public void SetPreset(EqualizerPreset preset) => _equalizer.SetPreset(preset);
+    public void SetPreset(EqualizerPreset preset)
+    {
+        _preset = preset;
+        _equalizer.SetPreset(preset);
+    }
 
     public bool Start(string outputDeviceId)
     {
@@ -56,6 +62,9 @@ public sealed class AudioEngineService : IDisposable
             _stereoFloat = _capture.WaveFormat.Channels == 2 &&
                            _capture.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat &&
                            _capture.WaveFormat.BitsPerSample == 32;
+            // The band frequencies are only right at the rate the samples arrive in.
+            _equalizer = new ThreeBandEqualizer(_capture.WaveFormat.SampleRate);
+            if (_preset is not null) _equalizer.SetPreset(_preset);
             _buffer = new BufferedWaveProvider(_capture.WaveFormat)
             {
                 DiscardOnBufferOverflow = true,

@@ -158,9 +158,10 @@ internal static class GameOptimizationService
             return;
         }
 
-        // Empty when a boost was already active - the message then just doesn't claim any
-        // specific extras.
+        // Null when a boost was already active - the message then just doesn't claim any
+        // specific extras, and that boost is left to the run that began it.
         var extrasSummaryForHappyPath = await BeginProcessBoostAsync(gameProcess);
+        var ownsBoost = extrasSummaryForHappyPath is not null;
         progress.Report(new GameOptimizationStatus(GameOptimizationPhase.Optimized,
             $"{game.Name} is running - optimizations active{extrasSummaryForHappyPath}."));
 
@@ -181,13 +182,13 @@ internal static class GameOptimizationService
         // status is reported.
         if (cancelled)
         {
-            await EndProcessBoostAsync();
+            if (ownsBoost) await EndProcessBoostAsync();
             return;
         }
 
         // The boost is undone before the power plan is restored, and only then is the Exited
         // status reported.
-        await EndProcessBoostAsync();
+        if (ownsBoost) await EndProcessBoostAsync();
         RestorePowerPlan(priorPlan);
         progress.Report(new GameOptimizationStatus(GameOptimizationPhase.Exited, $"{game.Name} closed - power plan and background apps restored."));
     }
@@ -203,9 +204,9 @@ internal static class GameOptimizationService
 
     /// <summary>
     /// Applies the boost for a running game process and returns a short summary of what
-    /// was changed. Does nothing when a boost is already active.
+    /// was changed. Does nothing and returns null when a boost is already active.
     /// </summary>
-    internal static async Task<string> BeginProcessBoostAsync(Process gameProcess)
+    internal static async Task<string?> BeginProcessBoostAsync(Process gameProcess)
     {
         // The gate is held for the whole apply, so a concurrent End can't observe or clear a
         // half-built BoostState.
@@ -213,7 +214,7 @@ internal static class GameOptimizationService
         try
         {
             if (_activeBoost is not null)
-                return string.Empty;
+                return null;
 
             // Process enumeration, killing and COM audio calls are blocking, so they run off the
             // caller's thread.
@@ -414,7 +415,11 @@ internal static class GameOptimizationService
                     // The yield sits inside the try so the finally disposes the device even when
                     // the caller stops enumerating early.
                     for (var i = 0; i < sessions.Count; i++)
-                        yield return sessions[i];
+                    {
+                        // Each wrapper holds COM references, released once the caller moves on.
+                        using var session = sessions[i];
+                        yield return session;
+                    }
                 }
             }
             finally
@@ -539,9 +544,9 @@ internal static class GameOptimizationService
     private static async Task<Process?> WaitForGameProcessAsync(GameLaunchTarget target,
         HashSet<int> beforePids, TimeSpan timeout, CancellationToken cancellationToken)
     {
-        // Trailing separators are trimmed so a directory given with or without one still
-        // prefix-matches a module path.
-        var normalizedWatchDir = target.WatchDirectory.TrimEnd('\\', '/');
+        // Trailing separators are trimmed and one put back, so a directory given with or without
+        // one still prefix-matches a module path inside it, and never one in a sibling folder.
+        var normalizedWatchDir = target.WatchDirectory.TrimEnd('\\', '/') + '\\';
 
         var deadline = DateTime.UtcNow.Add(timeout);
         while (DateTime.UtcNow < deadline)
@@ -572,8 +577,8 @@ internal static class GameOptimizationService
                             continue;
                         }
 
-                        // A plain string prefix test, so a sibling directory whose name begins
-                        // with the watch directory's name also matches.
+                        // A plain string prefix test; the trailing separator keeps sibling
+                        // directories whose names begin with the watch directory's name out.
                         if (filePath is null || !filePath.StartsWith(normalizedWatchDir, StringComparison.OrdinalIgnoreCase))
                             continue;
                     }

@@ -23,8 +23,11 @@ public static class InputDeviceService
         try
         {
             using ManagementObjectSearcher searcher = new ManagementObjectSearcher(wql);
-            foreach (ManagementBaseObject obj in searcher.Get())
+            using ManagementObjectCollection found = searcher.Get();
+            foreach (ManagementBaseObject obj in found)
             {
+                // Each object holds a COM reference until disposed.
+                using ManagementBaseObject owned = obj;
                 string? name = obj["Name"]?.ToString();
                 // Entries without a usable name are skipped rather than listed as blank.
                 if (string.IsNullOrWhiteSpace(name)) continue;

@@ -40,7 +40,9 @@ internal static class NetworkLatencyProbe
     // ping itself failed). Downloads run until the ping finishes and are then cancelled.
     public static async Task<double?> MeasureLoadedPingAsync()
     {
-        using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(14));
+        // No time limit of its own: the load must last until pinging ends, which the cancel below
+        // marks.
+        using CancellationTokenSource cts = new CancellationTokenSource();
         using HttpClient http = new HttpClient();
         Task load1 = DownloadStreamAsync(http, cts.Token);
         Task load2 = DownloadStreamAsync(http, cts.Token);
@@ -67,19 +69,25 @@ internal static class NetworkLatencyProbe
         return ("F", "severe bufferbloat - your router's queue is the likely bottleneck");
     }
 
-    // Streams bytes from the Cloudflare download endpoint until the supplied token is cancelled. Errors
-    // (cancellation, network termination) are swallowed - the bound is on the cancellation, not the stream.
+    // Streams bytes from the Cloudflare download endpoint until the supplied token is cancelled, starting
+    // the download again when a fast link finishes it first. Errors (cancellation, network termination)
+    // are swallowed and end the load - the bound is on the cancellation, not the stream.
     internal static async Task DownloadStreamAsync(HttpClient client, CancellationToken token)
     {
         try
         {
-            using HttpResponseMessage response = await client.GetAsync(
-                "https://speed.cloudflare.com/__down?bytes=200000000",
-                HttpCompletionOption.ResponseHeadersRead, token);
-            using Stream stream = await response.Content.ReadAsStreamAsync(token);
-            // Data is read and discarded; the buffer only exists to keep the link busy.
-            byte[] buffer = new byte[81920];
-            while (await stream.ReadAsync(buffer, token) > 0) { }
+            while (!token.IsCancellationRequested)
+            {
+                using HttpResponseMessage response = await client.GetAsync(
+                    "https://speed.cloudflare.com/__down?bytes=200000000",
+                    HttpCompletionOption.ResponseHeadersRead, token);
+                // An error page is no load, and fetching it again at once would only hammer the server.
+                response.EnsureSuccessStatusCode();
+                using Stream stream = await response.Content.ReadAsStreamAsync(token);
+                // Data is read and discarded; the buffer only exists to keep the link busy.
+                byte[] buffer = new byte[81920];
+                while (await stream.ReadAsync(buffer, token) > 0) { }
+            }
         }
         catch { }
     }

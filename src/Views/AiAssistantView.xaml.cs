@@ -434,10 +434,11 @@ public partial class AiAssistantView : UserControl {
         checkBox.IsEnabled = true;
 
         if (!outcome.Success) {
-            // On failure the toggle goes back to the state it had before the click. This
-            // assignment is made without the sync flag, so it raises Checked/Unchecked and
-            // re-enters this handler with the opposite direction.
+            // On failure the toggle goes back to the state it had before the click, under the
+            // sync flag so the Checked/Unchecked it raises does not revert or re-apply the tweak.
+            _isSyncingToggles = true;
             checkBox.IsChecked = !turningOn;
+            _isSyncingToggles = false;
             AppDialogWindow.ShowError(Window.GetWindow(this), tweak.Title, "Some parts of this tweak couldn't be applied:\n\n" + outcome.Error);
             return;
         }

@@ -128,7 +128,9 @@ namespace BradaRo.Views
             // The button stays disabled while Import runs, so a second click cannot start another
             // write before the first returns.
             ApplyButton.IsEnabled = false;
-            var result = await Task.Run(() => _service.Import(_lines));
+            // A copy, since edits made while the import runs change _lines on the UI thread.
+            var lines = new List<string>(_lines);
+            var result = await Task.Run(() => _service.Import(lines));
             ApplyButton.IsEnabled = true;
 
             if (result.Success) AppDialogWindow.ShowInfo(Window.GetWindow(this), "Applied", "BIOS settings updated. Some changes may need a restart to take effect.");

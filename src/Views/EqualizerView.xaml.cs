@@ -23,9 +23,9 @@ public partial class EqualizerView : UserControl
     {
         InitializeComponent();
         Loaded += EqualizerView_Loaded;
-        // Stops playback whenever the tab is unloaded, including when the user switches tabs; the
-        // button text is not reset here.
-        Unloaded += (_, _) => _engine.Stop();
+        // Stops playback whenever the tab is unloaded, including when the user switches tabs, and
+        // resets the button so it offers Start again.
+        Unloaded += (_, _) => { _engine.Stop(); StartStopButton.Content = "Start"; };
         // Runs before the view is loaded, so the labels show the Flat values and the engine gets a
         // preset before any Start.
         ApplyPreset(EqualizerPreset.Flat);

@@ -277,16 +277,22 @@ public partial class GameBoostView : UserControl
         // This is recorded before the apply/revert runs. If ApplyProfileAsync bails out because a
         // pass is already running, the same state is not retried until the armed flag or the
         // detected name changes again.
+        var previous = _lastEvaluatedFor;
         _lastEvaluatedFor = evaluated;
 
+        var shouldBeApplied = _gameModeArmed && _detectedGameName != null;
         // Treats the bundle as already applied if every Power Tuning tweak reports enabled, even
         // when this view did not apply it. Without that check, arming with the tweaks already on
-        // would run a redundant apply pass. The per-game extra tweaks are deliberately not part of
-        // this check.
-        var bundleCurrentlyApplied = _bundleApplied || PowerPresetIds.All(_tweakService.IsEnabled);
-        var shouldBeApplied = _gameModeArmed && _detectedGameName != null;
-        if (shouldBeApplied == bundleCurrentlyApplied) return;
+        // would run a redundant apply pass. It is consulted only when the bundle is wanted, so
+        // tweaks the user turned on by hand are never reverted by a view that did not apply them.
+        // The per-game extra tweaks are deliberately not part of this check.
+        var bundleCurrentlyApplied = _bundleApplied || (shouldBeApplied && PowerPresetIds.All(_tweakService.IsEnabled));
+        // A game that replaced the boosted one still needs its own extras and process boost.
+        var switchedGame = _bundleApplied && shouldBeApplied && previous?.DetectedName != _detectedGameName;
+        if (shouldBeApplied == bundleCurrentlyApplied && !switchedGame) return;
 
+        // The old game's process boost ends with it, so the new game's can begin.
+        if (switchedGame) await GameOptimizationService.EndProcessBoostAsync();
         if (shouldBeApplied)
             await ApplyProfileAsync(true, $"Boosting {_detectedGameName}...", $"Boosting {_detectedGameName}.");
         else
@@ -571,9 +577,9 @@ public partial class GameBoostView : UserControl
         {
             var target = game.LaunchTarget;
             if (target is null) continue;
-            // The trailing separator is trimmed, so the prefix match below also matches sibling
-            // folders that share the same name prefix.
-            candidates.Add((game, target, target.WatchDirectory.TrimEnd('\\', '/')));
+            // One trailing separator is kept, so the prefix match below never takes a sibling
+            // folder that shares the same name prefix.
+            candidates.Add((game, target, target.WatchDirectory.TrimEnd('\\', '/') + '\\'));
         }
         if (candidates.Count == 0) return null;
 
@@ -630,7 +636,7 @@ public partial class GameBoostView : UserControl
         var game = _myGames.FirstOrDefault(g => g.Name == gameName);
         var launchTarget = game?.LaunchTarget;
         if (launchTarget is null) return null;
-        var watchDirWithSep = launchTarget.WatchDirectory.TrimEnd('\\', '/');
+        var watchDirWithSep = launchTarget.WatchDirectory.TrimEnd('\\', '/') + '\\';
         var allProcesses = Process.GetProcesses();
         Process? match = null;
         try

@@ -95,6 +95,9 @@ namespace BradaRo.Views
 
             // Run device detection off the UI thread before the device name is displayed.
             await Task.Run(SystemInfo.Detect);
+            // Unloaded may have run during detection; the timers and monitor below would then
+            // never be stopped, so the next Loaded starts them instead.
+            if (!IsLoaded) return;
             // This line waits for detection because CpuName is filled by SystemInfo.Detect.
             DeviceNameText.Text = SystemInfo.CpuName;
 
@@ -316,6 +319,8 @@ namespace BradaRo.Views
                     BoostStatusText.Foreground = (Brush)FindResource("Brush.Text.Secondary");
                     BoostConfigText.Text = "Per-game tweak profiles that apply automatically when you launch a game.";
                     BoostArtHost.Visibility = Visibility.Collapsed;
+                    // Forgotten so the art is fetched and shown again when the game restarts.
+                    _boostArtForGame = null;
                     return;
                 }
 

@@ -178,7 +178,8 @@ namespace BradaRo.Views
                 "LaptopPro" or "DesktopPro" => cpuTunedSchemeActive,
                 _ => highPerformanceActive,
             };
-            if (!detectedFromScheme)
+            // A failed read proves nothing, so the saved card is kept.
+            if (result.Success && !detectedFromScheme)
             {
                 _selectedCard = null;
                 SaveSelectedCard(null);

@@ -13,7 +13,7 @@ namespace BradaRo.Views
     {
         /// <summary>
         /// Built in the background once detection finishes, so the Ready button can show it without
-        /// a pause; stays null if Ready is clicked before that.
+        /// a pause; holds the fallback window instead if Ready is clicked before that.
         /// </summary>
         private MainWindow? _preparedMainWindow;
 
@@ -39,6 +39,8 @@ namespace BradaRo.Views
             // have run, so the row animations started just before are not held up.
             await Dispatcher.InvokeAsync(() =>
             {
+                // Ready may already have shown the fallback window; a second one would stay hidden.
+                if (_preparedMainWindow is not null) return;
                 _preparedMainWindow = new MainWindow();
                 _preparedMainWindow.PrepareInitialPage();
             }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -192,8 +194,8 @@ namespace BradaRo.Views
             fadeOut.Completed += (_, _) =>
             {
                 // Falls back to a fresh, unprepared window if background preparation has not
-                // finished.
-                var mainWindow = _preparedMainWindow ?? new MainWindow();
+                // finished, and keeps it so the preparation does not build another.
+                var mainWindow = _preparedMainWindow ??= new MainWindow();
                 // Set before closing this window so the application still has a main window and
                 // does not treat it as closed.
                 Application.Current.MainWindow = mainWindow;

@@ -23,4 +23,29 @@ public class NetworkLatencyProbeTests
 
         Assert.Equal(expectedGrade, grade);
     }
+
+    // A fast link finishes one download long before pinging ends; the load must start again until the
+    // probe cancels it.
+    [Fact]
+    public async Task DownloadStreamAsync_DownloadsAgainUntilCancelled()
+    {
+        using var cts = new CancellationTokenSource();
+        var handler = new SmallDownloadHandler(cts, cancelOnRequest: 3);
+        using var http = new HttpClient(handler);
+
+        await NetworkLatencyProbe.DownloadStreamAsync(http, cts.Token).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(3, handler.Requests);
+    }
+
+    private sealed class SmallDownloadHandler(CancellationTokenSource cts, int cancelOnRequest) : HttpMessageHandler
+    {
+        public int Requests { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (++Requests == cancelOnRequest) cts.Cancel();
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[1024]) });
+        }
+    }
 }
