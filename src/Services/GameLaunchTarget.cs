@@ -34,4 +34,11 @@ internal sealed record GameLaunchTarget(
             return NoFolder;
         }
     }
+
+    /// <summary>
+    /// WatchDirectory with exactly one trailing separator, for the callers' prefix match: a folder
+    /// given with or without one matches the paths inside it, and never a sibling folder whose name
+    /// starts the same.
+    /// </summary>
+    public string WatchPrefix => WatchDirectory.TrimEnd('\\', '/') + '\\';
 }

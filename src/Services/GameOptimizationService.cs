@@ -544,9 +544,7 @@ internal static class GameOptimizationService
     private static async Task<Process?> WaitForGameProcessAsync(GameLaunchTarget target,
         HashSet<int> beforePids, TimeSpan timeout, CancellationToken cancellationToken)
     {
-        // Trailing separators are trimmed and one put back, so a directory given with or without
-        // one still prefix-matches a module path inside it, and never one in a sibling folder.
-        var normalizedWatchDir = target.WatchDirectory.TrimEnd('\\', '/') + '\\';
+        var normalizedWatchDir = target.WatchPrefix;
 
         var deadline = DateTime.UtcNow.Add(timeout);
         while (DateTime.UtcNow < deadline)

@@ -577,9 +577,7 @@ public partial class GameBoostView : UserControl
         {
             var target = game.LaunchTarget;
             if (target is null) continue;
-            // One trailing separator is kept, so the prefix match below never takes a sibling
-            // folder that shares the same name prefix.
-            candidates.Add((game, target, target.WatchDirectory.TrimEnd('\\', '/') + '\\'));
+            candidates.Add((game, target, target.WatchPrefix));
         }
         if (candidates.Count == 0) return null;
 
@@ -636,7 +634,7 @@ public partial class GameBoostView : UserControl
         var game = _myGames.FirstOrDefault(g => g.Name == gameName);
         var launchTarget = game?.LaunchTarget;
         if (launchTarget is null) return null;
-        var watchDirWithSep = launchTarget.WatchDirectory.TrimEnd('\\', '/') + '\\';
+        var watchDirWithSep = launchTarget.WatchPrefix;
         var allProcesses = Process.GetProcesses();
         Process? match = null;
         try

@@ -16,4 +16,14 @@ public class GameLaunchTargetTests
 
         Assert.Equal(expected, watch);
     }
+
+    // A process in a sibling folder whose name starts like the game's must not be taken for the game.
+    [Fact]
+    public void WatchPrefix_MatchesPathsInsideTheFolderOnly()
+    {
+        var prefix = new GameLaunchTarget("steam://rungameid/1", WorkingDirectory: @"D:\Games\Valorant\").WatchPrefix;
+
+        Assert.True(@"D:\Games\Valorant\live\VALORANT.exe".StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+        Assert.False(@"D:\Games\Valorant Tools\helper.exe".StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+    }
 }
