@@ -355,8 +355,8 @@ public sealed class BiosSettingsService
         return t.StartsWith("[", StringComparison.Ordinal);
     }
 
-    // Handles both "Options = [ICOD74] Dynamic" (first line of a set) and
-    // "  *[ICOD00] Disabled" (every other line of the same set).
+    // Handles both "Options\t=[00]Disabled" (first line of a set) and
+    // "         *[01]Enabled" (every other line of the same set).
     private static bool TryParseOptionLine(string line, out bool isSelected, out string code, out string label)
     {
         isSelected = false;
@@ -375,12 +375,12 @@ public sealed class BiosSettingsService
 
         var close = t.IndexOf(']');
         if (close < 0) return false;
-        // The code is everything between '[' and the first ']', e.g. "[ICOD74] Dynamic" gives code
-        // "ICOD74" and label "Dynamic".
+        // The code is everything between '[' and the first ']', e.g. "[00]Disabled" gives code
+        // "00" and label "Disabled".
         code = t[1..close];
 
         var rest = t[(close + 1)..];
-        // Some systems append an inline "// ICOD__" reference comment to long labels.
+        // SCEWIN appends an inline comment, "// Move "*" to the desired Option", to the first option line.
         var comment = rest.IndexOf("//", StringComparison.Ordinal);
         label = (comment >= 0 ? rest[..comment] : rest).Trim();
         return true;

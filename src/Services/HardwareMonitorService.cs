@@ -132,7 +132,7 @@ public sealed class HardwareMonitorService : IDisposable
         HardwareType.SuperIO => "Motherboard sensors",
         HardwareType.Storage => "Storage",
         HardwareType.Network => "Network",
-        HardwareType.Cooling => "Cooling",
+        HardwareType.Cooler => "Cooling",
         HardwareType.EmbeddedController => "Embedded controller",
         HardwareType.Psu => "Power supply",
         HardwareType.Battery => "Battery",

@@ -5,7 +5,7 @@ namespace LibreHardwareMonitor.Hardware;
 
 public enum HardwareType
 {
-    Motherboard, SuperIO, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network, Cooling,
+    Motherboard, SuperIO, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network, Cooler,
     EmbeddedController, Psu, Battery
 }
 
