@@ -806,19 +806,19 @@ public partial class AiAssistantView : UserControl {
     private static Border RiskLine(TweakRisk risk) {
         // Any risk value other than Safe or Caution is shown with the Advanced wording and
         // colours.
-        var (key, foreground, text) = risk switch {
+        var (backgroundKey, foregroundKey, text) = risk switch {
             TweakRisk.Safe => ("Brush.Risk.SafeMuted", "Brush.Risk.Safe", "Safe tier - reversible, no real downside. Fine to leave on for anyone."),
             TweakRisk.Caution => ("Brush.Risk.CautionMuted", "Brush.Risk.Caution", "Caution tier - reversible, but it changes real Windows behavior, not just something cosmetic."),
             _ => ("Brush.Risk.AdvancedMuted", "Brush.Risk.Advanced", "Advanced tier - reduces an OS security or stability protection. Read the warning below.")
         };
         var chip = new Border {
-            Background = (Brush)Application.Current.FindResource(key),
+            Background = (Brush)Application.Current.FindResource(backgroundKey),
             CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 7, 10, 7),
             Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left
         };
         chip.Child = new TextBlock {
             Text = text, FontSize = 12.5, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap,
-            Foreground = (Brush)Application.Current.FindResource(foreground)
+            Foreground = (Brush)Application.Current.FindResource(foregroundKey)
         };
         return chip;
     }
@@ -855,12 +855,12 @@ public partial class AiAssistantView : UserControl {
     };
 
     private static Border HardwareChip(string label, string value) {
-        var text = new StackPanel();
-        text.Children.Add(new TextBlock {
+        var textStack = new StackPanel();
+        textStack.Children.Add(new TextBlock {
             Text = label.ToUpperInvariant(), FontSize = 10.5, FontWeight = FontWeights.Bold,
             Foreground = (Brush)Application.Current.FindResource("Brush.Text.Tertiary")
         });
-        text.Children.Add(new TextBlock {
+        textStack.Children.Add(new TextBlock {
             Text = value, FontSize = 14.5, FontWeight = FontWeights.Bold,
             Margin = new Thickness(0, 3, 0, 0), TextWrapping = TextWrapping.Wrap, MaxWidth = 180
         });
@@ -872,7 +872,7 @@ public partial class AiAssistantView : UserControl {
             Margin = new Thickness(0, 0, 10, 0),
             Child = HardwareIcon(label)
         });
-        row.Children.Add(text);
+        row.Children.Add(textStack);
 
         var chip = new Border {
             Background = (Brush)Application.Current.FindResource("Brush.Bg.Base"),

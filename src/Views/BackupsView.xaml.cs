@@ -149,7 +149,7 @@ namespace BradaRo.Views
             // Forces item containers to be generated now; without it ContainerFromItem returns
             // null for a freshly set ItemsSource and no row animates.
             BackupsList.UpdateLayout();
-            int i = 0;
+            int delayMs = 0;
             foreach (object item in BackupsList.Items)
             {
                 if (BackupsList.ItemContainerGenerator.ContainerFromItem(item) is FrameworkElement container)
@@ -162,20 +162,20 @@ namespace BradaRo.Views
 
                     var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(260))
                     {
-                        BeginTime = TimeSpan.FromMilliseconds(i),
+                        BeginTime = TimeSpan.FromMilliseconds(delayMs),
                         EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
                     };
                     var slide = new DoubleAnimation(12, 0, TimeSpan.FromMilliseconds(300))
                     {
-                        BeginTime = TimeSpan.FromMilliseconds(i),
+                        BeginTime = TimeSpan.FromMilliseconds(delayMs),
                         EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
                     };
 
                     container.BeginAnimation(UIElement.OpacityProperty, fade);
                     translate.BeginAnimation(TranslateTransform.YProperty, slide);
-                    // i doubles as the start delay in milliseconds, so each row starts 55 ms after
-                    // the previous one; it only advances for rows that have a container.
-                    i += 55;
+                    // Each row starts 55 ms after the previous one; the delay only advances for rows
+                    // that have a container.
+                    delayMs += 55;
                 }
             }
         }

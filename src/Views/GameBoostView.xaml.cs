@@ -17,7 +17,7 @@ using BradaRo.Services;
 
 using MediaAnimation = System.Windows.Media.Animation;
 
-using NE = System.Windows.Media.Effects;
+using MediaEffects = System.Windows.Media.Effects;
 
 namespace BradaRo.Views;
 
@@ -34,7 +34,7 @@ public partial class GameBoostView : UserControl
         ["Counter-Strike 2"] = ["cs2-priority-boost"]
     };
 
-    private bool _createdSafetyCheckpointThisRun;
+    private bool _safetyCheckpointAttempted;
 
     /// <summary>
     /// Extra tweak ids, beyond the fixed Power Tuning bundle, that only apply when a
@@ -186,7 +186,7 @@ public partial class GameBoostView : UserControl
             AutoReverse = true,
             RepeatBehavior = MediaAnimation.RepeatBehavior.Forever
         };
-        ActivateRingGlow.BeginAnimation(NE.DropShadowEffect.OpacityProperty, anim);
+        ActivateRingGlow.BeginAnimation(MediaEffects.DropShadowEffect.OpacityProperty, anim);
     }
 
     public double ArmCharge
@@ -213,7 +213,7 @@ public partial class GameBoostView : UserControl
         {
             EasingFunction = new MediaAnimation.CubicEase { EasingMode = MediaAnimation.EasingMode.EaseInOut }
         });
-        ActivateRingGlow.BeginAnimation(NE.DropShadowEffect.OpacityProperty, new MediaAnimation.DoubleAnimation(1.0, TimeSpan.FromMilliseconds(820)));
+        ActivateRingGlow.BeginAnimation(MediaEffects.DropShadowEffect.OpacityProperty, new MediaAnimation.DoubleAnimation(1.0, TimeSpan.FromMilliseconds(820)));
 
         await Task.Delay(840);
 
@@ -266,11 +266,11 @@ public partial class GameBoostView : UserControl
         // An evaluation arriving mid-apply is dropped rather than queued. The next timer tick
         // re-evaluates once _isApplyingPreset clears.
         if (_isApplyingPreset) return;
-        var evaluated = (_gameModeArmed, _detectedGameName);
+        var evaluated = (Armed: _gameModeArmed, DetectedName: _detectedGameName);
         // The evaluation is keyed on the pair (armed, detected name) only, so the timer ticking
         // every 3 seconds while nothing changes does no work. A different game replacing the
         // current one changes the name and triggers a fresh evaluation.
-        if (_lastEvaluatedFor.HasValue && _lastEvaluatedFor.Value.Armed == evaluated.Item1 && _lastEvaluatedFor.Value.DetectedName == evaluated.Item2)
+        if (_lastEvaluatedFor.HasValue && _lastEvaluatedFor.Value.Armed == evaluated.Armed && _lastEvaluatedFor.Value.DetectedName == evaluated.DetectedName)
         {
             return;
         }
@@ -311,11 +311,11 @@ public partial class GameBoostView : UserControl
         PresetStatusText.Text = progressMessage;
 
         // The safety checkpoint is attempted at most once per view instance, and only when turning
-        // on. _createdSafetyCheckpointThisRun is set before the 24-hour check, so a failed restore
+        // on. _safetyCheckpointAttempted is set before the 24-hour check, so a failed restore
         // point is not retried until a new instance is created.
-        if (turningOn && !_createdSafetyCheckpointThisRun)
+        if (turningOn && !_safetyCheckpointAttempted)
         {
-            _createdSafetyCheckpointThisRun = true;
+            _safetyCheckpointAttempted = true;
             if (CheckpointDueNow())
             {
                 PresetStatusText.Text = "Creating a safety checkpoint...";
@@ -334,7 +334,7 @@ public partial class GameBoostView : UserControl
             ? PowerPresetIds.Concat(DetectedGameExtraTweakIds).ToArray()
             : PowerPresetIds.Concat(VerifiedGameExtraTweaks.Values.SelectMany(v => v)).ToArray();
 
-        var catalogById = TweakCatalog.All;
+        var catalog = TweakCatalog.All;
         ActivateRingText.Text = "0%";
         ActivateRingProgress.Visibility = Visibility.Visible;
 
@@ -356,7 +356,7 @@ public partial class GameBoostView : UserControl
                 // An id with no catalog entry counts as a failure rather than being skipped
                 // silently, so the "N tweak(s) failed" message also covers ids the catalog doesn't
                 // know.
-                var tweak = catalogById.FirstOrDefault(t => t.Id == ids[step]);
+                var tweak = catalog.FirstOrDefault(t => t.Id == ids[step]);
                 if (tweak is null)
                 {
                     failures++;
@@ -520,7 +520,7 @@ public partial class GameBoostView : UserControl
             Task.Run(() =>
             {
                 var enabled = TimerResolutionService.IsEnabled();
-                Dispatcher.BeginInvoke((() => TimerToggle.IsChecked = enabled));
+                Dispatcher.BeginInvoke(() => TimerToggle.IsChecked = enabled);
             });
         }
     }
@@ -562,7 +562,7 @@ public partial class GameBoostView : UserControl
         {
             try
             {
-                using var cachedProcess = System.Diagnostics.Process.GetProcessById(cachedPid);
+                using var cachedProcess = Process.GetProcessById(cachedPid);
                 if (!cachedProcess.HasExited)
                 {
                     return (cachedName, cachedPid, cachedProcess.StartTime);
@@ -581,7 +581,7 @@ public partial class GameBoostView : UserControl
         }
         if (candidates.Count == 0) return null;
 
-        var allProcesses = System.Diagnostics.Process.GetProcesses();
+        var allProcesses = Process.GetProcesses();
         try
         {
             // Name-hint matches are tried across all processes before any path match. A hint hit
@@ -711,13 +711,13 @@ public partial class GameBoostView : UserControl
             BorderThickness = new Thickness(1),
             BorderBrush = new SolidColorBrush(Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF))
         };
-        var pulse = new System.Windows.Media.Animation.DoubleAnimation
+        var pulse = new MediaAnimation.DoubleAnimation
         {
             From = 0.45,
             To = 0.9,
             Duration = TimeSpan.FromMilliseconds(900),
             AutoReverse = true,
-            RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever
+            RepeatBehavior = MediaAnimation.RepeatBehavior.Forever
         };
         card.BeginAnimation(OpacityProperty, pulse);
         return card;
@@ -832,9 +832,9 @@ public partial class GameBoostView : UserControl
             ClipToBounds = true
         };
 
-        var card_grid = new Grid();
-        card_grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        card_grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var cardGrid = new Grid();
+        cardGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        cardGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         var artworkHost = new Grid();
         Grid.SetRow(artworkHost, 0);
@@ -891,7 +891,7 @@ public partial class GameBoostView : UserControl
             });
         }
 
-        card_grid.Children.Add(artworkHost);
+        cardGrid.Children.Add(artworkHost);
 
         var infoBar = new Border
         {
@@ -975,7 +975,7 @@ public partial class GameBoostView : UserControl
                 Fill = System.Windows.Media.Brushes.Black,
                 Width = 9,
                 Height = 9,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 5, 0)
             });
@@ -996,8 +996,8 @@ public partial class GameBoostView : UserControl
 
         infoStack.Children.Add(footerRow);
         infoBar.Child = infoStack;
-        card_grid.Children.Add(infoBar);
-        card.Child = card_grid;
+        cardGrid.Children.Add(infoBar);
+        card.Child = cardGrid;
 
         return card;
     }

@@ -28,12 +28,12 @@ namespace BradaRo.Views
                 typeof(HomeView),
                 new PropertyMetadata(double.NaN, (d, e) =>
                 {
-                    var v = (HomeView)d;
+                    var view = (HomeView)d;
                     double value = (double)e.NewValue;
                     // NaN is the "no value yet" marker; skipping it keeps the label as it is
                     // instead of printing "NaN%".
                     if (!double.IsNaN(value))
-                        v.CurrentPercentText.Text = $"{value:0}%";
+                        view.CurrentPercentText.Text = $"{value:0}%";
                 }));
 
         public double AnimatedPercent
@@ -175,7 +175,7 @@ namespace BradaRo.Views
         {
             // List restore points on a background thread - users with lots of
             // backup points could otherwise stall the Home view's initial paint.
-            var (exists, points, _) = await Task.Run(new BradaRo.Services.BackupService().ListRestorePoints);
+            var (exists, points, _) = await Task.Run(new BackupService().ListRestorePoints);
             // When the restore-point store does not exist, the label shows "0 backups found" and
             // ignores the list.
             BackupCountText.Text = exists
@@ -214,10 +214,10 @@ namespace BradaRo.Views
             var (applied, total) = await Task.Run(() =>
             {
                 var tw = new TweakService();
-                int a = 0;
+                int appliedCount = 0;
                 foreach (var t in Data.TweakCatalog.All)
-                    if (tw.IsEnabled(t.Id)) a++;
-                return (a, Data.TweakCatalog.All.Count);
+                    if (tw.IsEnabled(t.Id)) appliedCount++;
+                return (appliedCount, Data.TweakCatalog.All.Count);
             });
             TweaksAppliedCountText.Text = $"{applied} / {total}";
             // A zero total would divide by zero, so the ratio falls back to 0 (empty bar).
@@ -286,7 +286,7 @@ namespace BradaRo.Views
             _boostStatusInFlight = true;
             try
             {
-                var packaged = await Task.Run(() =>
+                var (detected, powerApplied) = await Task.Run(() =>
                 {
                     // The installed-game scan runs only the first time; later ticks reuse the
                     // sorted list, so games installed while Home stays loaded are not seen until
@@ -301,8 +301,6 @@ namespace BradaRo.Views
                         game: GameBoostView.ScanForKnownGame(_boostGamesCache, _boostLastPid, _boostLastName),
                         powerApplied: GameBoostView.PowerPresetIds.All(_boostTweakService.IsEnabled));
                 });
-
-                var (detected, powerApplied) = packaged;
 
                 if (detected is null)
                 {
@@ -332,7 +330,7 @@ namespace BradaRo.Views
                 BoostCardTitle.Text = name;
                 if (powerApplied)
                 {
-                    var green = System.Windows.Media.Color.FromRgb(0x4A, 0xDE, 0x80);
+                    var green = Color.FromRgb(0x4A, 0xDE, 0x80);
                     BoostStatusDot.Fill = new SolidColorBrush(green);
                     BoostStatusText.Text = "Boosting";
                     BoostStatusText.Foreground = new SolidColorBrush(green);
@@ -356,7 +354,7 @@ namespace BradaRo.Views
                     // Same as the no-game branch: clear the pulse before setting a fixed opacity.
                     BoostStatusDot.BeginAnimation(OpacityProperty, null);
                     BoostStatusDot.Opacity = 1;
-                    var amber = System.Windows.Media.Color.FromRgb(0xF5, 0xA6, 0x23);
+                    var amber = Color.FromRgb(0xF5, 0xA6, 0x23);
                     BoostStatusDot.Fill = new SolidColorBrush(amber);
                     BoostStatusText.Text = "Detected - not boosted";
                     BoostStatusText.Foreground = new SolidColorBrush(amber);
@@ -541,7 +539,7 @@ namespace BradaRo.Views
                     BeginTime = TimeSpan.FromMilliseconds(delayMs),
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
                 };
-                slide.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, slideIn);
+                slide.BeginAnimation(TranslateTransform.YProperty, slideIn);
 
                 delayMs += 80;
             }
@@ -593,19 +591,19 @@ namespace BradaRo.Views
         /// doesn't snap straight into the new one.</summary>
         private void FadeChart()
         {
-            var out1 = new DoubleAnimation(1, 0.15, TimeSpan.FromMilliseconds(90));
-            var in1  = new DoubleAnimation(0.15, 1, TimeSpan.FromMilliseconds(220))
+            var fadeOut = new DoubleAnimation(1, 0.15, TimeSpan.FromMilliseconds(90));
+            var fadeIn = new DoubleAnimation(0.15, 1, TimeSpan.FromMilliseconds(220))
             {
                 BeginTime = TimeSpan.FromMilliseconds(90)
             };
 
             var sb = new Storyboard();
-            sb.Children.Add(out1);
-            sb.Children.Add(in1);
-            Storyboard.SetTarget(out1, ChartCanvas);
-            Storyboard.SetTargetProperty(out1, new PropertyPath(OpacityProperty));
-            Storyboard.SetTarget(in1, ChartCanvas);
-            Storyboard.SetTargetProperty(in1, new PropertyPath(OpacityProperty));
+            sb.Children.Add(fadeOut);
+            sb.Children.Add(fadeIn);
+            Storyboard.SetTarget(fadeOut, ChartCanvas);
+            Storyboard.SetTargetProperty(fadeOut, new PropertyPath(OpacityProperty));
+            Storyboard.SetTarget(fadeIn, ChartCanvas);
+            Storyboard.SetTargetProperty(fadeIn, new PropertyPath(OpacityProperty));
             sb.Begin();
         }
 

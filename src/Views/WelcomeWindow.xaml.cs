@@ -22,7 +22,7 @@ namespace BradaRo.Views
             var greeting = Greeting.ForCurrentTime();
             // The greeting's own trailing exclamation marks are trimmed so only one follows the
             // user name.
-            WelcomeGreetingText.Text = $"{greeting.Item1.TrimEnd('!')} {Services.Session.Username}!";
+            WelcomeGreetingText.Text = $"{greeting.Line1.TrimEnd('!')} {Services.Session.Username}!";
             BuildClouds();
             // Clips the transparent borderless window to rounded corners of radius 20; the size
             // handler below repeats this so the clip follows resizes.
