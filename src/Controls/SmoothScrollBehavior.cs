@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using UI = System.Windows.Controls;
 
 namespace BradaRo.Controls;
 
@@ -32,8 +31,8 @@ public static class SmoothScrollBehavior
     /// Remembers the pending destination per viewer so fast successive wheel ticks add up from the
     /// previous target rather than the mid-animation offset.
     /// </summary>
-    private static readonly Dictionary<UI.ScrollViewer, double> Targets = new();
-    private static readonly Dictionary<UI.ScrollViewer, double> HorizontalTargets = new();
+    private static readonly Dictionary<ScrollViewer, double> Targets = new();
+    private static readonly Dictionary<ScrollViewer, double> HorizontalTargets = new();
 
     /// <summary>
     /// A standard wheel notch of 120 moves about 108 px.
@@ -46,7 +45,7 @@ public static class SmoothScrollBehavior
 
     private static void OnIsEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not UI.ScrollViewer sv) return;
+        if (d is not ScrollViewer sv) return;
         if ((bool)e.NewValue)
         {
             sv.PreviewMouseWheel += OnPreviewMouseWheel;
@@ -62,17 +61,17 @@ public static class SmoothScrollBehavior
 
     private static void OnAnimatedOffsetChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is UI.ScrollViewer sv)
+        if (d is ScrollViewer sv)
             sv.ScrollToVerticalOffset((double)e.NewValue);
     }
 
     private static void OnAnimatedHorizontalOffsetChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is UI.ScrollViewer sv)
+        if (d is ScrollViewer sv)
             sv.ScrollToHorizontalOffset((double)e.NewValue);
     }
 
-    public static void ScrollHorizontalBy(UI.ScrollViewer scrollViewer, double delta, double durationMs = 320)
+    public static void ScrollHorizontalBy(ScrollViewer scrollViewer, double delta, double durationMs = 320)
     {
         // Starting from the stored target lets repeated calls accumulate; clamping keeps the
         // target inside 0 to ScrollableWidth.
@@ -95,7 +94,7 @@ public static class SmoothScrollBehavior
 
     private static void OnPreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
     {
-        var sv = (UI.ScrollViewer)sender;
+        var sv = (ScrollViewer)sender;
         // Marking the event handled stops ScrollViewer's own instant wheel scrolling from fighting
         // the animation.
         e.Handled = true;
@@ -123,35 +122,35 @@ public static class SmoothScrollBehavior
     /// scroll replaced it, so the next wheel tick starts from wherever the scrollbar or keyboard
     /// has moved the view since, and the dictionaries keep no viewer that has stopped moving.
     /// </summary>
-    private static void ForgetTargetWhenDone(DoubleAnimation animation, Dictionary<UI.ScrollViewer, double> targets, UI.ScrollViewer sv, double target) =>
+    private static void ForgetTargetWhenDone(DoubleAnimation animation, Dictionary<ScrollViewer, double> targets, ScrollViewer sv, double target) =>
         animation.Completed += (_, _) =>
         {
             if (targets.TryGetValue(sv, out var stored) && stored == target) targets.Remove(sv);
         };
 
-    public static void ScrollToElement(UI.ScrollViewer scrollViewer, FrameworkElement target, double durationMs = 380)
+    public static void ScrollToElement(ScrollViewer scrollViewer, FrameworkElement target, double durationMs = 380)
     {
         if (scrollViewer.Content is not System.Windows.Media.Visual contentVisual) return;
         // The offset is measured relative to the scroll content, so the target's top edge scrolls
         // to the top of the viewport when room allows.
         var transform = target.TransformToVisual(contentVisual);
         var pos = transform.Transform(new Point(0, 0));
-        double target2 = Math.Clamp(pos.Y, 0, scrollViewer.ScrollableHeight);
+        double targetOffset = Math.Clamp(pos.Y, 0, scrollViewer.ScrollableHeight);
         // Recorded so a following wheel tick continues from this destination.
-        Targets[scrollViewer] = target2;
+        Targets[scrollViewer] = targetOffset;
 
         var animation = new DoubleAnimation
         {
             From = scrollViewer.VerticalOffset,
-            To = target2,
+            To = targetOffset,
             Duration = TimeSpan.FromMilliseconds(durationMs),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
-        ForgetTargetWhenDone(animation, Targets, scrollViewer, target2);
+        ForgetTargetWhenDone(animation, Targets, scrollViewer, targetOffset);
         scrollViewer.BeginAnimation(AnimatedOffsetProperty, animation);
     }
 
-    public static void ScrollToBottom(UI.ScrollViewer scrollViewer, double durationMs = 320)
+    public static void ScrollToBottom(ScrollViewer scrollViewer, double durationMs = 320)
     {
         double target = scrollViewer.ScrollableHeight;
         Targets[scrollViewer] = target;

@@ -86,11 +86,11 @@ public static class AiRecommendationService
                 continue;
             }
 
-            var c = tweak.Compatibility;
+            var compatibility = tweak.Compatibility;
 
             // A tweak that names a required vendor is rejected when detection returned null,
             // because null never equals a concrete vendor.
-            if (c?.RequiredGpuVendor is { } requiredVendor && gpuVendor != requiredVendor)
+            if (compatibility?.RequiredGpuVendor is { } requiredVendor && gpuVendor != requiredVendor)
             {
                 results.Add(new TweakRecommendation
                 {
@@ -103,8 +103,8 @@ public static class AiRecommendationService
 
             // The caveat is only appended for anti-cheat-sensitive tweaks when no selected game is
             // known to need the protection, since the known-game list can miss titles.
-            bool hasCaveat = c?.AntiCheatSensitive == true && !hasKernelAntiCheat;
-            if (c?.AntiCheatSensitive == true && hasKernelAntiCheat)
+            bool hasCaveat = compatibility?.AntiCheatSensitive == true && !hasKernelAntiCheat;
+            if (compatibility?.AntiCheatSensitive == true && hasKernelAntiCheat)
             {
                 results.Add(new TweakRecommendation
                 {
@@ -117,7 +117,7 @@ public static class AiRecommendationService
 
             // The comparison is inclusive: with MinRamGb 8 and exactly 8 GB installed, the tweak
             // is still rejected.
-            if (c?.MinRamGb is { } minRam && ramGb <= minRam)
+            if (compatibility?.MinRamGb is { } minRam && ramGb <= minRam)
             {
                 results.Add(new TweakRecommendation
                 {
@@ -128,7 +128,7 @@ public static class AiRecommendationService
                 continue;
             }
 
-            if (c?.LaptopCaution == true && onLaptop)
+            if (compatibility?.LaptopCaution == true && onLaptop)
             {
                 results.Add(new TweakRecommendation
                 {
@@ -161,14 +161,14 @@ public static class AiRecommendationService
                 // Any risk level other than Safe or Advanced falls through to
                 // ConsiderCaution.
                 bool bestPick = tweak.Risk == TweakRisk.Safe;
-                string fpsText = tweak.FpsImpactPercent is double fps
+                string reason = tweak.FpsImpactPercent is double fps
                     ? $"Safe for your hardware. Estimated impact: ~{fps:0.#}% FPS.{caveat}"
                     : "Safe for your hardware and setup." + caveat;
                 results.Add(new TweakRecommendation
                 {
                     Tweak = tweak,
                     Verdict = bestPick ? RecommendationVerdict.Recommended : RecommendationVerdict.ConsiderCaution,
-                    Reason = fpsText,
+                    Reason = reason,
                 });
             }
         }

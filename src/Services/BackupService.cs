@@ -22,7 +22,7 @@ public sealed class BackupService
 {
     // Deletes a restore point by its sequence number.
     [DllImport("Srclient.dll", CharSet = CharSet.Auto)]
-    private static extern int SRRemoveRestorePoint(int index);
+    private static extern int SRRemoveRestorePoint(int sequenceNumber);
 
     /// <summary>
     /// Sets SystemRestorePointCreationFrequency (in minutes) to 0, so Windows
@@ -124,10 +124,10 @@ public sealed class BackupService
         try
         {
             // The return code is passed through unchanged in the error text.
-            var hr = SRRemoveRestorePoint(sequenceNumber);
-            return hr == 0
+            var returnCode = SRRemoveRestorePoint(sequenceNumber);
+            return returnCode == 0
                 ? new BackupOperationResult { Success = true }
-                : new BackupOperationResult { Success = false, Error = $"Windows couldn't delete that restore point (error {hr})." };
+                : new BackupOperationResult { Success = false, Error = $"Windows couldn't delete that restore point (error {returnCode})." };
         }
         catch (Exception ex)
         {

@@ -42,7 +42,7 @@ public sealed class BiosSettingsService
 
     // Settings switched by ApplyRecommended, matched by question and option
     // label. Not every board has all of them.
-    private static readonly (string Question, string ValueOption)[] RecommendedTweaks =
+    private static readonly (string Question, string OptionLabel)[] RecommendedTweaks =
     [
         ("TSME", "Disabled"),
         ("SMEE", "Disabled"),
@@ -350,9 +350,9 @@ public sealed class BiosSettingsService
     // shows up on the FIRST line of a set but not on continuation lines.
     private static bool IsOptionContinuationLine(string line)
     {
-        var t = line.TrimStart();
-        if (t.StartsWith("*", StringComparison.Ordinal)) t = t[1..];
-        return t.StartsWith("[", StringComparison.Ordinal);
+        var trimmed = line.TrimStart();
+        if (trimmed.StartsWith("*", StringComparison.Ordinal)) trimmed = trimmed[1..];
+        return trimmed.StartsWith("[", StringComparison.Ordinal);
     }
 
     // Handles both "Options\t=[00]Disabled" (first line of a set) and
@@ -361,25 +361,25 @@ public sealed class BiosSettingsService
     {
         isSelected = false;
         code = ""; label = "";
-        var t = line.TrimStart();
+        var trimmed = line.TrimStart();
 
-        if (t.StartsWith("Options", StringComparison.Ordinal))
+        if (trimmed.StartsWith("Options", StringComparison.Ordinal))
         {
-            var eq = t.IndexOf('=');
+            var eq = trimmed.IndexOf('=');
             if (eq < 0) return false;
-            t = t[(eq + 1)..].TrimStart();
+            trimmed = trimmed[(eq + 1)..].TrimStart();
         }
 
-        if (t.StartsWith("*", StringComparison.Ordinal)) { isSelected = true; t = t[1..]; }
-        if (!t.StartsWith("[", StringComparison.Ordinal)) return false;
+        if (trimmed.StartsWith("*", StringComparison.Ordinal)) { isSelected = true; trimmed = trimmed[1..]; }
+        if (!trimmed.StartsWith("[", StringComparison.Ordinal)) return false;
 
-        var close = t.IndexOf(']');
+        var close = trimmed.IndexOf(']');
         if (close < 0) return false;
         // The code is everything between '[' and the first ']', e.g. "[00]Disabled" gives code
         // "00" and label "Disabled".
-        code = t[1..close];
+        code = trimmed[1..close];
 
-        var rest = t[(close + 1)..];
+        var rest = trimmed[(close + 1)..];
         // SCEWIN appends an inline comment, "// Move "*" to the desired Option", to the first option line.
         var comment = rest.IndexOf("//", StringComparison.Ordinal);
         label = (comment >= 0 ? rest[..comment] : rest).Trim();

@@ -284,23 +284,23 @@ internal static class GameDetectionService
                 try
                 {
                     using var doc = JsonDocument.Parse(File.ReadAllText(itemFile));
-                    if (doc.RootElement.TryGetProperty("DisplayName", out var dn))
+                    if (doc.RootElement.TryGetProperty("DisplayName", out var displayNameElement))
                     {
-                        string name = dn.GetString() ?? "";
+                        string name = displayNameElement.GetString() ?? "";
                         // An entry with no display name is skipped, because names are the key used
                         // to merge results across launchers.
                         if (name.Length == 0) continue;
 
                         // Epic can launch a title via protocol handler: com.epicgames.launcher://apps/<AppName>?action=launch&silent=true
                         GameLaunchTarget? launch = null;
-                        if (doc.RootElement.TryGetProperty("AppName", out var an))
+                        if (doc.RootElement.TryGetProperty("AppName", out var appNameElement))
                         {
-                            string? appName = an.GetString();
+                            string? appName = appNameElement.GetString();
                             // A launch URI is built only when the app name is present and the
                             // recorded install folder still exists on disk.
                             if (appName is { Length: > 0 }
-                                && doc.RootElement.TryGetProperty("InstallLocation", out var il)
-                                && il.GetString() is { Length: > 0 } installDir
+                                && doc.RootElement.TryGetProperty("InstallLocation", out var installLocationElement)
+                                && installLocationElement.GetString() is { Length: > 0 } installDir
                                 && Directory.Exists(installDir))
                             {
                                 launch = new GameLaunchTarget(

@@ -160,10 +160,10 @@ internal static class GameOptimizationService
 
         // Null when a boost was already active - the message then just doesn't claim any
         // specific extras, and that boost is left to the run that began it.
-        var extrasSummaryForHappyPath = await BeginProcessBoostAsync(gameProcess);
-        var ownsBoost = extrasSummaryForHappyPath is not null;
+        var extrasSummary = await BeginProcessBoostAsync(gameProcess);
+        var ownsBoost = extrasSummary is not null;
         progress.Report(new GameOptimizationStatus(GameOptimizationPhase.Optimized,
-            $"{game.Name} is running - optimizations active{extrasSummaryForHappyPath}."));
+            $"{game.Name} is running - optimizations active{extrasSummary}."));
 
         var cancelled = false;
         try
@@ -368,15 +368,15 @@ internal static class GameOptimizationService
         var all = Process.GetProcesses();
         try
         {
-            foreach (var other in all)
+            foreach (var process in all)
             {
                 try
                 {
-                    if (!KnownBloatProcessNames.Contains(other.ProcessName)) continue;
+                    if (!KnownBloatProcessNames.Contains(process.ProcessName)) continue;
                     // The name is recorded before Kill, so a process whose Kill throws is still
                     // counted as closed.
-                    closed.Add(other.ProcessName);
-                    other.Kill();
+                    closed.Add(process.ProcessName);
+                    process.Kill();
                 }
                 catch
                 {
