@@ -60,7 +60,7 @@ public partial class AppDialogWindow : Window
 
         // Owner can only be a window that already has a handle; at startup there is none, and
         // the dialog then stands alone in the taskbar.
-        if (owner is not null && owner != dialog && new WindowInteropHelper(owner).Handle != IntPtr.Zero)
+        if (owner is not null && new WindowInteropHelper(owner).Handle != IntPtr.Zero)
         {
             dialog.Owner = owner;
             dialog.ShowInTaskbar = false;

@@ -50,7 +50,7 @@ public static class AppUpdateService
     /// </summary>
     public static Version CurrentVersion => Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0);
 
-    private static string? StagedExePath => Path.Combine(StagingDirectory, "BradaRo.new.exe");
+    private static string StagedExePath => Path.Combine(StagingDirectory, "BradaRo.new.exe");
 
     /// <summary>Best-effort and silent on failure: removes the "&lt;exe&gt;.old" file left behind
     /// by the rename-based swap of a previous update.</summary>
@@ -58,7 +58,7 @@ public static class AppUpdateService
     {
         try
         {
-            string? oldPath = (Environment.ProcessPath ?? "") + ".old";
+            string oldPath = (Environment.ProcessPath ?? "") + ".old";
             if (File.Exists(oldPath))
                 File.Delete(oldPath);
         }
@@ -126,7 +126,7 @@ public static class AppUpdateService
             Directory.CreateDirectory(StagingDirectory);
             // Any earlier staged file is removed first, so a failed verification never leaves a
             // stale exe that IsUpdateStaged would report.
-            File.Delete(StagedExePath!);
+            File.Delete(StagedExePath);
 
             byte[] bytes = await DownloadHttp.GetByteArrayAsync(downloadUrl);
             // Convert.ToHexString gives uppercase hex, so the comparison ignores case to accept a
@@ -137,15 +137,14 @@ public static class AppUpdateService
 
             // The file is written only after the hash matches, so a staged exe has always passed
             // verification.
-            await File.WriteAllBytesAsync(StagedExePath!, bytes);
+            await File.WriteAllBytesAsync(StagedExePath, bytes);
             return true;
         }
         catch
         {
             try
             {
-                if (StagedExePath is not null)
-                    File.Delete(StagedExePath);
+                File.Delete(StagedExePath);
             }
             catch
             {
@@ -154,7 +153,7 @@ public static class AppUpdateService
         }
     }
 
-    public static bool IsUpdateStaged() => StagedExePath is not null && File.Exists(StagedExePath);
+    public static bool IsUpdateStaged() => File.Exists(StagedExePath);
 
     /// <summary>Swaps the staged exe into place and restarts. Returns false (and leaves a running app
     /// untouched) if nothing's staged or the swap fails partway.</summary>
@@ -162,7 +161,7 @@ public static class AppUpdateService
     {
         if (!IsUpdateStaged())
             return false;
-        string stagedPath = StagedExePath!;
+        string stagedPath = StagedExePath;
 
         try
         {

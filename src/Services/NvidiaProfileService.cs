@@ -9,7 +9,7 @@ public sealed class NvidiaProfileImportResult
     public string? Error { get; init; }
 }
 
-// Imports BradaRo' NVIDIA driver profiles via the bundled nvidiaProfileInspector.exe. Two
+// Imports BradaRo's NVIDIA driver profiles via the bundled nvidiaProfileInspector.exe. Two
 // profiles ship: Performance and Basic.
 public static class NvidiaProfileService
 {
